@@ -1,0 +1,322 @@
+using System;
+using System.Text;
+using System.Data;
+using System.Data.OleDb;
+using Excel;
+using System.IO;
+using System.Web;
+using SContext = System.Web.HttpContext;
+using SS = Share.Statics.Static;
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Web.UI;
+using System.Security.Cryptography;
+
+namespace Share.Office
+{
+    public class Excel2003 : IEXCEL
+    {
+        private string str_XmlPath;
+        private string str_tempPathFile;
+        private TempletStruct temletInfo = new TempletStruct();
+        private string str_ExcleVer;
+        public string XmlPathConfigFile
+        {
+            get
+            {
+                return str_XmlPath;
+            }
+
+            set
+            {
+                str_XmlPath = value;
+            }
+        }
+        public string TempPathFile
+        {
+            get
+            {
+                return str_tempPathFile;
+            }
+
+            set
+            {
+                str_tempPathFile = value;
+            }
+        }
+        public string ExcelVersion
+        {
+            get
+            {
+                if (temletInfo == null)
+                    return string.Empty;
+                else
+                    return temletInfo.s_ExcelVer;
+            }
+            set
+            {
+                str_ExcleVer = value;
+            }
+        }
+        public string FilePath
+        {
+            get
+            {
+                return temletInfo.s_TempletFilePath;
+            }
+            set
+            {
+                temletInfo.s_TempletFilePath = value;
+            }
+        }
+
+        public Excel2003(string xmlPath): this()
+        {
+            this.XmlPathConfigFile = xmlPath;
+        }
+
+        public Excel2003()
+        {
+            str_XmlPath = string.Empty;
+            str_tempPathFile = string.Empty;
+            str_ExcleVer = string.Empty;
+        } 
+        public string ExecSaveDataToExcel(DataSet dssata,string templetName)
+        {
+            if (ExeSaveAsDataExp(dssata, templetName,string.Empty,string.Empty))
+                return this.str_tempPathFile;
+            else
+                return string.Empty; 
+        }
+
+        public string ExecSaveDataToExcelExp(DataSet dsData, string templetName, string filePath)
+        {
+            if (ExeSaveAsDataExp(dsData, templetName, string.Empty, filePath))
+                return this.str_tempPathFile;
+            else
+                return string.Empty; 
+        }
+
+        public bool DelTempFile()
+        {
+            return this.DelTempFile(this.TempPathFile);
+        }
+
+        public bool DelTempFile(string tempFile)
+        {
+            if (!File.Exists(tempFile))
+                return true;
+            try
+            {
+                File.Delete(tempFile);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public bool ExeSaveAsData(System.Data.DataSet dsData, string templetName, string saveAs)
+        {
+            return this.ExeSaveAsDataExp(dsData, templetName, saveAs, string.Empty);
+        }
+
+        public bool ExeSaveAsDataExp(DataSet dsData,string templetName,string saveAs,string templetFilePath)
+        {
+            if (!this.temletInfo.LoadXML(str_XmlPath,templetName))
+                return false;
+            this.TempPathFile = templetName;
+
+            Excel.Application app
+                = new Excel.ApplicationClass();
+
+            if (!string.IsNullOrEmpty(templetFilePath))
+                this.temletInfo.s_TempletFilePath = templetFilePath;
+
+            if (!File.Exists(this.temletInfo.s_TempletFilePath))
+            {
+                app.Quit();
+                Marshal.ReleaseComObject(app);
+                return false;
+            }
+
+            Excel.Workbook srcwb =  app.Workbooks.Open(temletInfo.s_TempletFilePath);
+            Excel.Workbook destwb = app.Workbooks.Add(Excel.XlWBATemplate.xlWBATWorksheet);
+            Excel.Worksheet destSheet = (Excel.Worksheet)destwb.Sheets[1];
+            Excel.Worksheet srcSheet = (Excel.Worksheet)srcwb.Sheets[this.temletInfo.n_SheetID];
+            srcSheet.Copy(destSheet, System.Type.Missing);
+            destSheet.Delete();
+         
+            Excel.Worksheet activeSheet = (Excel.Worksheet)destwb.ActiveSheet;
+
+              
+            try
+            {
+              try
+              {
+                  //datasource
+                  if (temletInfo.FileHead != null)
+                  {
+                      DataTable dtDataFill=dsData.Tables[temletInfo.FileHead.n_TableIndex];
+                      //common head
+                      foreach (ExlsHeadHeadMapping head in this.temletInfo.FileHead.HeadItems)
+                      {
+                          string val = dtDataFill.Rows[head.DTPosition.X].ItemArray[head.DTPosition.Y].ToString();
+
+                          activeSheet.Cells[head.ExlsPosition.X, head.ExlsPosition.Y] = val;
+                      }
+                  }
+              }
+              catch (Exception ex)
+              {
+                  SS.WriteLog(new SS.ErrorLog(ex.ToString(), "保存Excel数据表头出错!"));
+              }
+             
+                //data
+              try
+              {
+                  DataTable dtData = dsData.Tables[this.temletInfo.FileData.n_TablIndex];
+                  if (this.temletInfo.FileData.b_FillbyOrder)
+                  {
+                      this.temletInfo.FileData.DataIems.Clear();
+                      for (int i = 0; i < dtData.Columns.Count; i++)
+                      {
+                          this.temletInfo.FileData.DataIems.Add(new ExlsDataMapping(i + 1, i));
+                      }
+                  }
+
+                   if(this.temletInfo.FileData.n_MaxCount ==0)//without pagination
+                   {
+                       int n_row = this.temletInfo.FileData.n_ElsBeginIndex;
+                       for (int i = 0; i < dtData.Rows.Count; i++)
+                       {
+                           foreach (ExlsDataMapping map in this.temletInfo.FileData.DataIems)
+                           {
+                               activeSheet.Cells[n_row + i, map.n_ExlsColIndex] = dtData.Rows[i].ItemArray[map.n_TableColIndex].ToString();
+                           }
+                       }
+                   }
+                   else
+                   {
+                       int countSheet = (dtData.Rows.Count - 1) / this.temletInfo.FileData.n_MaxCount;
+                       for (int i = 0; i < countSheet; i++)
+                       {
+                           activeSheet.Copy(System.Type.Missing, activeSheet);
+                           activeSheet = (Excel.Worksheet)activeSheet.Next;
+                       }
+
+                       int n_row = this.temletInfo.FileData.n_ElsBeginIndex;
+                       for (int i = 0; i < dtData.Rows.Count; i++)
+                       {
+                           activeSheet = (Excel.Worksheet)destwb.Sheets[i / this.temletInfo.FileData.n_MaxCount + 1];
+                           int n = i % this.temletInfo.FileData.n_MaxCount;
+                           foreach (ExlsDataMapping map in this.temletInfo.FileData.DataIems)
+                           {
+                               string val = dtData.Rows[i].ItemArray[map.n_TableColIndex].ToString();
+                               activeSheet.Cells[n_row + n, map.n_ExlsColIndex] = val;
+                           }
+                       }
+
+                   }
+              }
+              catch(Exception ex)
+              {
+                  SS.WriteLog(new SS.ErrorLog(ex.ToString(), "保存Excel数据出错!"));
+              }
+                
+                if (string.IsNullOrEmpty(saveAs))
+                {
+                    saveAs = System.IO.Path.Combine(this.temletInfo.s_TempFileDirPath, this.temletInfo.s_Name + System.DateTime.Now.ToFileTime().ToString() + ".xls");
+                    this.str_tempPathFile = saveAs;
+                }
+               destwb.SaveAs(saveAs, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Excel.XlSaveAsAccessMode.xlExclusive, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+            }
+            catch (Exception ex)
+            {
+                SS.WriteLog(new SS.ErrorLog(ex.ToString(), "操作Excel程序出错!"));
+            }
+            finally
+            {
+                if (null != activeSheet)
+                    Marshal.ReleaseComObject(activeSheet);
+
+                if (null != destSheet)
+                    Marshal.ReleaseComObject(destSheet);
+
+                if (null != srcSheet)
+                    Marshal.ReleaseComObject(srcSheet);
+
+                if (null != destwb)
+                    Marshal.ReleaseComObject(destwb);
+
+                if (null != srcwb)
+                    Marshal.ReleaseComObject(srcwb);
+                if (null != app)
+                {
+                    app.Quit();
+                    Marshal.ReleaseComObject(app);
+                }
+                GC.Collect();
+
+                Process[] ps = Process.GetProcesses();
+                foreach (Process p in ps)
+                {
+                    if (p.ProcessName.ToUpper().Trim() == "EXCEL")
+                        p.Kill();
+                }
+            }
+            return true;
+        }
+
+
+        public bool ExeSaveDataToLocal(Page downLoadPage, DataSet dsdata, string templetName, bool bdelAfter)
+        {
+            return this.ExeSaveDataToLocalExp(downLoadPage, dsdata, templetName, bdelAfter, string.Empty);
+        }
+
+        public bool ExeSaveDataToLocalExp(Page downLoadPage, DataSet dsData, string templetName, bool bdelAfter,string filePath)
+        {
+            string tempFilePath = this.ExecSaveDataToExcelExp(dsData,templetName,filePath);
+            if (string.IsNullOrEmpty(tempFilePath))
+                return false;
+            try
+            {
+                FileStream fs = new System.IO.FileStream(tempFilePath, FileMode.Open);
+                SContext currentContext = new SContext(downLoadPage.Request, downLoadPage.Response);
+                long fileLength = fs.Length;
+
+                currentContext.Response.ContentType = "application/octet-stream";
+                currentContext.Response.AddHeader("Content-Disposition", "attachment; filename=\"" + HttpUtility.UrlEncode(System.IO.Path.GetFileName(tempFilePath), System.Text.Encoding.UTF8) + "\"");
+                currentContext.Response.AddHeader("Content-Length", fileLength.ToString());
+                byte[] buffer = new Byte[fileLength];        //Allocating Buffer
+                fs.Read(buffer, 0, (int)fileLength);          //Reads the data from file into the Buffer
+                fs.Close();
+
+                if (bdelAfter)
+                {      
+                    try
+                    {
+                        this.DelTempFile(tempFilePath);
+                    }
+                    catch (Exception ex)
+                    {
+                        SS.WriteLog(new SS.ErrorLog(ex.ToString(), "删除文件出错!"));
+                    }
+                }
+                currentContext.Response.BinaryWrite(buffer);
+                currentContext.Response.End();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                SS.WriteLog(new SS.ErrorLog(ex.ToString(), "下载文件时出错!"));
+                return false; 
+            }
+        }
+
+
+    }
+     
+}
