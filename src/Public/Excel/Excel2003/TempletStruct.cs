@@ -146,6 +146,7 @@ namespace Share.Office
 
         private void WriteLog(string tpye, string Msg)
         {
+            SS.WriteLog(new SS.ErrorLog(Msg, tpye));
         }
     }
 }
