@@ -60,11 +60,11 @@ public class ExportTests : IDisposable
         return ds;
     }
 
-    private static ISheet Sheet(string file, int index = 0)
+    private static ISheet Sheet(string file)
     {
         using (FileStream fs = File.OpenRead(file))
         {
-            return new HSSFWorkbook(fs).GetSheetAt(index);
+            return new HSSFWorkbook(fs).GetSheetAt(0);
         }
     }
 
@@ -214,16 +214,16 @@ public class ExportTests : IDisposable
     [Fact]
     public void MaxCount_SpreadsRowsOverCopiesOfTheTemplateSheet()
     {
-        string path = Excel(maxCount: "2").ExecSaveDataToExcel(Data(5), "Orders");
+        IWorkbook book = Sheet(Excel(maxCount: "2").ExecSaveDataToExcel(Data(5), "Orders")).Workbook;
 
         for (int page = 0; page < 3; page++)
         {
-            ISheet sheet = Sheet(path, page);
+            ISheet sheet = book.GetSheetAt(page);
             Assert.Equal("ACME", Cell(sheet, 0, 1));
             Assert.Equal("Item" + (page * 2 + 1), Cell(sheet, 2, 0));
             Assert.Equal(page < 2 ? "Item" + (page * 2 + 2) : null, Cell(sheet, 3, 0));
         }
-        Assert.Equal(3, Sheet(path).Workbook.NumberOfSheets);
+        Assert.Equal(3, book.NumberOfSheets);
     }
 
     [Fact]
