@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Web;
 using System.Web.UI;
@@ -78,7 +79,12 @@ public class ExportTests : IDisposable
     [Fact]
     public void ExecSaveDataToExcel_FillsTheTemplateIntoLocalBuffer()
     {
+        string otherExcel = Path.Combine(dir, "EXCEL");
+        File.Copy("/bin/sleep", otherExcel);
+        Process other = Process.Start(otherExcel, "30");
         string path = Excel().ExecSaveDataToExcel(Data(2), "Orders");
+        Assert.False(other.HasExited);
+        other.Kill();
 
         Assert.Equal(buffer, Path.GetDirectoryName(path));
         ISheet sheet = Sheet(path);
@@ -109,6 +115,7 @@ public class ExportTests : IDisposable
 
         Assert.True(excel.ExeSaveAsDataExp(Data(1), "Orders", saveAsExp, template));
         Assert.True(Excel().ExeSaveAsData(Data(1), "Orders", saveAs));
+        Assert.False(Excel().ExeSaveAsData(Data(1), "Orders", Path.Combine(dir, "none", "out.xls")));
         Assert.Equal("Item1", Cell(Sheet(saveAs), 2, 0));
         Assert.Equal("Item1", Cell(Sheet(saveAsExp), 2, 0));
     }

@@ -129,8 +129,10 @@ namespace Share.Office
                 return false;
             this.TempPathFile = templetName;
 
+            Process[] psOther = Process.GetProcesses();
             Excel.Application app
                 = new Excel.ApplicationClass();
+            Process[] psApp = Process.GetProcesses();
 
             if (!string.IsNullOrEmpty(templetFilePath))
                 this.temletInfo.s_TempletFilePath = templetFilePath;
@@ -236,6 +238,7 @@ namespace Share.Office
             catch (Exception ex)
             {
                 SS.WriteLog(new SS.ErrorLog(ex.ToString(), "操作Excel程序出错!"));
+                return false;
             }
             finally
             {
@@ -263,7 +266,7 @@ namespace Share.Office
                 Process[] ps = Process.GetProcesses();
                 foreach (Process p in ps)
                 {
-                    if (p.ProcessName.ToUpper().Trim() == "EXCEL")
+                    if (p.ProcessName.ToUpper().Trim() == "EXCEL" && !Array.Exists(psOther, o => o.Id == p.Id) && Array.Exists(psApp, o => o.Id == p.Id))
                         p.Kill();
                 }
             }
