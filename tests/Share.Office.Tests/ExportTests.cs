@@ -185,11 +185,11 @@ public class ExportTests : IDisposable
         Assert.Equal(0, templet.FileHead.n_TableIndex);
         Assert.Equal(new System.Drawing.Point(1, 2), templet.FileHead.HeadItems[0].ExlsPosition);
         Assert.Equal(new System.Drawing.Point(0, 1), templet.FileHead.HeadItems[0].DTPosition);
-        Assert.Equal(1, templet.FileData.n_TablIndex);
-        Assert.Equal(3, templet.FileData.n_ElsBeginIndex);
+        Assert.Equal(1, templet.FileData.n_TableIndex);
+        Assert.Equal(3, templet.FileData.n_ExlsBeginIndex);
         Assert.Equal(50, templet.FileData.n_MaxCount);
         Assert.True(templet.FileData.b_FillbyOrder);
-        Assert.Equal(2, templet.FileData.DataIems.Count);
+        Assert.Equal(2, templet.FileData.DataItems.Count);
         excel.ExecSaveDataToExcel(Data(1), "Orders");
         Assert.Equal("2003", excel.ExcelVersion);
     }

@@ -19,8 +19,8 @@ namespace Share.Office
     {
         private string str_XmlPath;
         private string str_tempPathFile;
-        private TempletStruct temletInfo = new TempletStruct();
-        private string str_ExcleVer;
+        private TempletStruct templetInfo = new TempletStruct();
+        private string str_ExcelVer;
         public string XmlPathConfigFile
         {
             get
@@ -49,25 +49,25 @@ namespace Share.Office
         {
             get
             {
-                if (temletInfo == null)
+                if (templetInfo == null)
                     return string.Empty;
                 else
-                    return temletInfo.s_ExcelVer;
+                    return templetInfo.s_ExcelVer;
             }
             set
             {
-                str_ExcleVer = value;
+                str_ExcelVer = value;
             }
         }
         public string FilePath
         {
             get
             {
-                return temletInfo.s_TempletFilePath;
+                return templetInfo.s_TempletFilePath;
             }
             set
             {
-                temletInfo.s_TempletFilePath = value;
+                templetInfo.s_TempletFilePath = value;
             }
         }
 
@@ -80,11 +80,11 @@ namespace Share.Office
         {
             str_XmlPath = string.Empty;
             str_tempPathFile = string.Empty;
-            str_ExcleVer = string.Empty;
+            str_ExcelVer = string.Empty;
         } 
-        public string ExecSaveDataToExcel(DataSet dssata,string templetName)
+        public string ExecSaveDataToExcel(DataSet dsData,string templetName)
         {
-            if (ExeSaveAsDataExp(dssata, templetName,string.Empty,string.Empty))
+            if (ExeSaveAsDataExp(dsData, templetName,string.Empty,string.Empty))
                 return this.str_tempPathFile;
             else
                 return string.Empty; 
@@ -125,7 +125,7 @@ namespace Share.Office
 
         public bool ExeSaveAsDataExp(DataSet dsData,string templetName,string saveAs,string templetFilePath)
         {
-            if (!this.temletInfo.LoadXML(str_XmlPath,templetName))
+            if (!this.templetInfo.LoadXML(str_XmlPath,templetName))
                 return false;
             this.TempPathFile = templetName;
 
@@ -135,19 +135,19 @@ namespace Share.Office
             Process[] psApp = Process.GetProcesses();
 
             if (!string.IsNullOrEmpty(templetFilePath))
-                this.temletInfo.s_TempletFilePath = templetFilePath;
+                this.templetInfo.s_TempletFilePath = templetFilePath;
 
-            if (!File.Exists(this.temletInfo.s_TempletFilePath))
+            if (!File.Exists(this.templetInfo.s_TempletFilePath))
             {
                 app.Quit();
                 Marshal.ReleaseComObject(app);
                 return false;
             }
 
-            Excel.Workbook srcwb =  app.Workbooks.Open(temletInfo.s_TempletFilePath);
+            Excel.Workbook srcwb =  app.Workbooks.Open(templetInfo.s_TempletFilePath);
             Excel.Workbook destwb = app.Workbooks.Add(Excel.XlWBATemplate.xlWBATWorksheet);
             Excel.Worksheet destSheet = (Excel.Worksheet)destwb.Sheets[1];
-            Excel.Worksheet srcSheet = (Excel.Worksheet)srcwb.Sheets[this.temletInfo.n_SheetID];
+            Excel.Worksheet srcSheet = (Excel.Worksheet)srcwb.Sheets[this.templetInfo.n_SheetID];
             srcSheet.Copy(destSheet, System.Type.Missing);
             destSheet.Delete();
          
@@ -159,11 +159,11 @@ namespace Share.Office
               try
               {
                   //datasource
-                  if (temletInfo.FileHead != null)
+                  if (templetInfo.FileHead != null)
                   {
-                      DataTable dtDataFill=dsData.Tables[temletInfo.FileHead.n_TableIndex];
+                      DataTable dtDataFill=dsData.Tables[templetInfo.FileHead.n_TableIndex];
                       //common head
-                      foreach (ExlsHeadHeadMapping head in this.temletInfo.FileHead.HeadItems)
+                      foreach (ExlsHeadMapping head in this.templetInfo.FileHead.HeadItems)
                       {
                           string val = dtDataFill.Rows[head.DTPosition.X].ItemArray[head.DTPosition.Y].ToString();
 
@@ -179,22 +179,22 @@ namespace Share.Office
                 //data
               try
               {
-                  DataTable dtData = dsData.Tables[this.temletInfo.FileData.n_TablIndex];
-                  if (this.temletInfo.FileData.b_FillbyOrder)
+                  DataTable dtData = dsData.Tables[this.templetInfo.FileData.n_TableIndex];
+                  if (this.templetInfo.FileData.b_FillbyOrder)
                   {
-                      this.temletInfo.FileData.DataIems.Clear();
+                      this.templetInfo.FileData.DataItems.Clear();
                       for (int i = 0; i < dtData.Columns.Count; i++)
                       {
-                          this.temletInfo.FileData.DataIems.Add(new ExlsDataMapping(i + 1, i));
+                          this.templetInfo.FileData.DataItems.Add(new ExlsDataMapping(i + 1, i));
                       }
                   }
 
-                   if(this.temletInfo.FileData.n_MaxCount ==0)//without pagination
+                   if(this.templetInfo.FileData.n_MaxCount ==0)//without pagination
                    {
-                       int n_row = this.temletInfo.FileData.n_ElsBeginIndex;
+                       int n_row = this.templetInfo.FileData.n_ExlsBeginIndex;
                        for (int i = 0; i < dtData.Rows.Count; i++)
                        {
-                           foreach (ExlsDataMapping map in this.temletInfo.FileData.DataIems)
+                           foreach (ExlsDataMapping map in this.templetInfo.FileData.DataItems)
                            {
                                activeSheet.Cells[n_row + i, map.n_ExlsColIndex] = dtData.Rows[i].ItemArray[map.n_TableColIndex].ToString();
                            }
@@ -202,19 +202,19 @@ namespace Share.Office
                    }
                    else
                    {
-                       int countSheet = (dtData.Rows.Count - 1) / this.temletInfo.FileData.n_MaxCount;
+                       int countSheet = (dtData.Rows.Count - 1) / this.templetInfo.FileData.n_MaxCount;
                        for (int i = 0; i < countSheet; i++)
                        {
                            activeSheet.Copy(System.Type.Missing, activeSheet);
                            activeSheet = (Excel.Worksheet)activeSheet.Next;
                        }
 
-                       int n_row = this.temletInfo.FileData.n_ElsBeginIndex;
+                       int n_row = this.templetInfo.FileData.n_ExlsBeginIndex;
                        for (int i = 0; i < dtData.Rows.Count; i++)
                        {
-                           activeSheet = (Excel.Worksheet)destwb.Sheets[i / this.temletInfo.FileData.n_MaxCount + 1];
-                           int n = i % this.temletInfo.FileData.n_MaxCount;
-                           foreach (ExlsDataMapping map in this.temletInfo.FileData.DataIems)
+                           activeSheet = (Excel.Worksheet)destwb.Sheets[i / this.templetInfo.FileData.n_MaxCount + 1];
+                           int n = i % this.templetInfo.FileData.n_MaxCount;
+                           foreach (ExlsDataMapping map in this.templetInfo.FileData.DataItems)
                            {
                                string val = dtData.Rows[i].ItemArray[map.n_TableColIndex].ToString();
                                activeSheet.Cells[n_row + n, map.n_ExlsColIndex] = val;
@@ -230,7 +230,7 @@ namespace Share.Office
                 
                 if (string.IsNullOrEmpty(saveAs))
                 {
-                    saveAs = System.IO.Path.Combine(this.temletInfo.s_TempFileDirPath, this.temletInfo.s_Name + System.DateTime.Now.ToFileTime().ToString() + ".xls");
+                    saveAs = System.IO.Path.Combine(this.templetInfo.s_TempFileDirPath, this.templetInfo.s_Name + System.DateTime.Now.ToFileTime().ToString() + ".xls");
                     this.str_tempPathFile = saveAs;
                 }
                destwb.SaveAs(saveAs, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Excel.XlSaveAsAccessMode.xlExclusive, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);

@@ -6,18 +6,18 @@ namespace Share.Office
     public class ExlsHead
     {
         public int n_TableIndex = 0;
-        public List<ExlsHeadHeadMapping> HeadItems;
+        public List<ExlsHeadMapping> HeadItems;
 
     }
 
     public class ExlsData
     {
-        public int n_TablIndex = 0;
-        public int n_ElsBeginIndex = 0;
+        public int n_TableIndex = 0;
+        public int n_ExlsBeginIndex = 0;
         public int n_MaxCount = 0;
         public bool b_pagination;
         public bool b_FillbyOrder = false;
-        public List<ExlsDataMapping> DataIems;
+        public List<ExlsDataMapping> DataItems;
 
     }
 
@@ -33,7 +33,7 @@ namespace Share.Office
         }
     }
 
-    public class ExlsHeadHeadMapping
+    public class ExlsHeadMapping
     {
         public System.Drawing.Point DTPosition;
         public System.Drawing.Point ExlsPosition;

@@ -9,7 +9,7 @@ namespace Share.Office
         string TempPathFile { get; set; }
         string ExcelVersion { get; set; }
         string FilePath { get; set; }
-        string ExecSaveDataToExcel(DataSet dssata, string templetName);
+        string ExecSaveDataToExcel(DataSet dsData, string templetName);
         string ExecSaveDataToExcelExp(DataSet dsData, string templetName, string filePath);
         bool DelTempFile();
         bool DelTempFile(string tempFile);

@@ -70,13 +70,13 @@ namespace Share.Office
                 {
                     this.FileHead = new ExlsHead();
                     this.FileHead.n_TableIndex = Convert.ToInt32(cusNode.Attributes["DataTableIndex"].Value.Trim());
-                    this.FileHead.HeadItems = new List<ExlsHeadHeadMapping>();
+                    this.FileHead.HeadItems = new List<ExlsHeadMapping>();
 
                     foreach (XmlNode childCus in cusNode.ChildNodes)
                     {
                         if (childCus.NodeType == XmlNodeType.Element && childCus.Name.Trim() == "Item")
                         {
-                            ExlsHeadHeadMapping item = new ExlsHeadHeadMapping();
+                            ExlsHeadMapping item = new ExlsHeadMapping();
                             item.ExlsPosition = new System.Drawing.Point(Convert.ToInt32(childCus.Attributes["Row"].Value), Convert.ToInt32(childCus.Attributes["Column"].Value));
                             item.DTPosition = new System.Drawing.Point(0, Convert.ToInt32(childCus.Attributes["DataColumn"].Value));
                             this.FileHead.HeadItems.Add(item);
@@ -92,8 +92,8 @@ namespace Share.Office
                 }
 
                 this.FileData = new ExlsData();
-                this.FileData.n_TablIndex = Convert.ToInt32(fdataNode.Attributes["DataTableIndex"].Value.Trim());
-                this.FileData.n_ElsBeginIndex = Convert.ToInt32(fdataNode.Attributes["BeginRow"].Value.Trim());
+                this.FileData.n_TableIndex = Convert.ToInt32(fdataNode.Attributes["DataTableIndex"].Value.Trim());
+                this.FileData.n_ExlsBeginIndex = Convert.ToInt32(fdataNode.Attributes["BeginRow"].Value.Trim());
                 try
                 {
                     this.FileData.n_MaxCount = Convert.ToInt32(fdataNode.Attributes["MaxCount"].Value.Trim());
@@ -105,7 +105,7 @@ namespace Share.Office
                 this.FileData.b_pagination = fdataNode.Attributes["Pagination"].Value.Trim() == "1" ? false : true;
                 this.FileData.b_FillbyOrder = fdataNode.Attributes["FillMode"].Value.Trim() == "2" ? false : true;
 
-                this.FileData.DataIems = new List<ExlsDataMapping>();
+                this.FileData.DataItems = new List<ExlsDataMapping>();
                 foreach (XmlNode childDatas in fdataNode.ChildNodes)
                 {
                     if (childDatas.NodeType == XmlNodeType.Element && childDatas.Name.Trim() == "Item")
@@ -113,7 +113,7 @@ namespace Share.Office
                         ExlsDataMapping item = new ExlsDataMapping();
                         item.n_ExlsColIndex = Convert.ToInt32(childDatas.Attributes["Column"].Value.Trim());
                         item.n_TableColIndex = Convert.ToInt32(childDatas.Attributes["DataColumn"].Value.Trim());
-                        this.FileData.DataIems.Add(item);
+                        this.FileData.DataItems.Add(item);
                     }
                 }
                 return true;
@@ -144,9 +144,9 @@ namespace Share.Office
             return null;
         }
 
-        private void WriteLog(string tpye, string Msg)
+        private void WriteLog(string type, string Msg)
         {
-            SS.WriteLog(new SS.ErrorLog(Msg, tpye));
+            SS.WriteLog(new SS.ErrorLog(Msg, type));
         }
     }
 }
