@@ -165,9 +165,7 @@ namespace Share.Office
                       //common head
                       foreach (ExlsHeadMapping head in this.templetInfo.FileHead.HeadItems)
                       {
-                          string val = dtDataFill.Rows[head.DTPosition.X].ItemArray[head.DTPosition.Y].ToString();
-
-                          activeSheet.Cells[head.ExlsPosition.X, head.ExlsPosition.Y] = val;
+                          activeSheet.Cells[head.ExlsPosition.X, head.ExlsPosition.Y] = dtDataFill.Rows[head.DTPosition.X].ItemArray[head.DTPosition.Y].ToString();
                       }
                   }
               }
@@ -216,8 +214,7 @@ namespace Share.Office
                            int n = i % this.templetInfo.FileData.n_MaxCount;
                            foreach (ExlsDataMapping map in this.templetInfo.FileData.DataItems)
                            {
-                               string val = dtData.Rows[i].ItemArray[map.n_TableColIndex].ToString();
-                               activeSheet.Cells[n_row + n, map.n_ExlsColIndex] = val;
+                               activeSheet.Cells[n_row + n, map.n_ExlsColIndex] = dtData.Rows[i].ItemArray[map.n_TableColIndex].ToString();
                            }
                        }
 
